@@ -41,7 +41,7 @@ internal static class GridLockConfig
     internal static bool SnapSkewed => true;
 
     /// <summary>The effective, clamped grid parameters, for runtime consumers.</summary>
-    internal static GridConfig Grid { get; private set; } = null!;
+    internal static GridConfig Grid { get; private set; }
 
     // ── Laser overlay (BelviRel/GridLock-v1.3 Step 5) ──
     private static ConfigEntry<bool>? _laserEnabled;
@@ -69,6 +69,11 @@ internal static class GridLockConfig
     internal static ConfigEntry<KeyCode> FreeMoveKey = null!;
 
     /// <summary>
+    /// True while the free-move key is held. A null key means none is configured.
+    /// </summary>
+    internal static bool FreeMoveHeld => FreeMoveKey is not null && Input.GetKey(FreeMoveKey.Value);
+
+    /// <summary>
     /// The master switch gates the overlay too, so turning off [Grid] Enabled hides the lasers even
     /// when [Laser] Enabled is true.
     /// </summary>
@@ -76,7 +81,7 @@ internal static class GridLockConfig
 
     /// <summary>The effective, clamped laser parameters, for the renderer.</summary>
     /// <remarks>Like <see cref="Grid"/>, rebuilt in <see cref="Rebuild"/>.</remarks>
-    internal static LaserConfig Laser { get; private set; } = null!;
+    internal static LaserConfig Laser { get; private set; }
 
     /// <summary>
     /// Bumped on every <see cref="Rebuild"/>, so a renderer that cached a
@@ -178,7 +183,7 @@ internal static class GridLockConfig
         FreeMoveKey = config.Bind("Grid", "FreeMoveKey", KeyCode.LeftShift,
             "Hold to move the ghost freely off the grid, preserving its current rotation."
             + " Release to re-snap to the nearest grid pose.");
-        // The first build happens here. After this, Grid and Laser are never null.
+        // The first build happens here. After this, Grid and Laser hold the clamped settings.
         Rebuild();
         // Any single entry change rebuilds both configs and bumps Version, even an entry that
         // feeds neither, such as a key or a bool.

@@ -142,9 +142,8 @@ internal static class RoadSnapPatches
         {
             return;
         }
-        // Holding the free-move key leaves the point where the player put it. A null key means
-        // none is configured.
-        if (GridLockConfig.FreeMoveKey is not null && Input.GetKey(GridLockConfig.FreeMoveKey.Value))
+        // Holding the free-move key leaves the point where the player put it.
+        if (GridLockConfig.FreeMoveHeld)
         {
             return;
         }

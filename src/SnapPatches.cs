@@ -66,7 +66,6 @@ internal static class SnapPatches
             var toolTypeName = __instance.GetIl2CppType().Name;
             bool skewed = toolTypeName is not null && toolTypeName.StartsWith("Skewed", StringComparison.Ordinal);
             if (skewed && !GridLockConfig.SnapSkewed) return;
-            if (Free.IsFree) return;
             var placement = __instance._pointPlacement;
             if (placement == null) return;
             var grid = GridLockConfig.Grid;
@@ -167,6 +166,13 @@ internal static class SnapPatches
                     }
                 }
             }
+            // Free mode: the raw pose plus the offset taken on entry, so the ghost follows the
+            // cursor one-for-one off the grid; its yaw still keeps the rotation step.
+            if (Free.IsFree)
+            {
+                var free = Free.PoseWhileFree(raw);
+                x = free.X; z = free.Z; yaw = SnapMath.SnapYaw(free.Yaw, grid.RotationStep);
+            }
             var shown = new GridPose(x, z, yaw);
             _cachedRaw = raw; _cachedShown = shown;
             // Only x, z and yaw are snapped. Height, pitch and roll are passed through from the
@@ -187,6 +193,39 @@ internal static class SnapPatches
             {
                 _snapFailureLogged = true;
                 Plugin.Log.LogError($"[GridLock] snap postfix threw (logged once, fail-open): {ex}");
+            }
+        }
+    }
+    /// <summary>
+    /// Called every frame by GridLockTool. A press of the free-move key enters free mode from the
+    /// pose last shown, so the ghost does not jump; a release snaps it back to the grid at once.
+    /// Picking another piece resets free mode.
+    /// </summary>
+    internal static void TickFreeMode()
+    {
+        try
+        {
+            var templatePtr = CurrentTemplatePtr();
+            if (templatePtr != _templatePtr)
+            {
+                _templatePtr = templatePtr;
+                Free.Reset();
+            }
+            bool down = GridLockConfig.FreeMoveHeld;
+            if (down == _wasDown) return;
+            _wasDown = down;
+            if (down) Free.EnterFree(_cachedShown, _cachedRaw);
+            else Free.ExitFree();
+            // The ghost is posed again now rather than on the next ray change.
+            var tool = SessionState.ResolveBuilder()?._placementTool?.TryCast<AnchorPointPlacementTool>();
+            if (tool != null) Apply(tool);
+        }
+        catch (Exception ex)
+        {
+            if (!_tickFailureLogged)
+            {
+                _tickFailureLogged = true;
+                Plugin.Log.LogError($"[GridLock] free-move tick threw (logged once, fail-open): {ex}");
             }
         }
     }

@@ -74,6 +74,128 @@ internal static class StationaryScan
     private static readonly List<IntPtr> _evict = new();
     private static Il2CppSystem.Collections.Generic.List<Structure>? _found;
 
+    /// <summary>
+    /// The placed structures within the detection distance of <paramref name="at"/>, the ghost
+    /// itself left out. Rescans when StationaryRescan says so or a setting that shapes the result
+    /// changed; between scans it only re-drapes a few entries a frame. Fail-open: a throw keeps the
+    /// last result.
+    /// </summary>
+    internal static IReadOnlyList<WorldFootprint> Scan(GameObject? ghost, Vector3 at, in LaserConfig laser, double cell, float now)
+    {
+        try
+        {
+            // A new cell, extension or height limit changes every guide, so each entry is draped
+            // again under a new scan id.
+            bool drapeChanged = cell != _drapeCell || laser.ExtensionLength != _drapeExtension
+                || laser.HeightLimit != _drapeHeightLimit;
+            if (drapeChanged)
+            {
+                _drapeCell = cell;
+                _drapeExtension = laser.ExtensionLength;
+                _drapeHeightLimit = laser.HeightLimit;
+                _scanId++;
+            }
+            bool extentChanged = laser.MinFootprintHalfExtent != _minHalfExtent;
+            if (extentChanged)
+            {
+                _minHalfExtent = laser.MinFootprintHalfExtent;
+                foreach (var e in _cache.Values) e.ExtentTested = false;
+            }
+            var ghostPtr = ghost != null ? ghost.Pointer : IntPtr.Zero;
+            var scanCell = ((int)Math.Floor(at.x / cell), (int)Math.Floor(at.z / cell));
+            if (!_scanned || drapeChanged || extentChanged || laser.DetectionDistance != _scanRadius
+                || ghostPtr != _scanPreview
+                || StationaryRescan.Due(_scanCell, scanCell, _scanVersion, _structureVersion, _lastScanAt, now))
+            {
+                Rescan(ghostPtr, at, laser.DetectionDistance, cell, laser.ExtensionLength, laser.HeightLimit, now);
+                _scanned = true;
+                _scanCell = scanCell;
+                _scanVersion = _structureVersion;
+                _lastScanAt = now;
+                _scanRadius = laser.DetectionDistance;
+                _scanPreview = ghostPtr;
+            }
+            else
+            {
+                Redrape(cell, laser.ExtensionLength, laser.HeightLimit, now);
+            }
+            EvictStale(now);
+        }
+        catch (Exception ex)
+        {
+            if (!_failureLogged)
+            {
+                _failureLogged = true;
+                Plugin.Log.LogError($"[GridLock][laser] StationaryScan.Scan threw (logged once, fail-open): {ex}");
+            }
+        }
+        return _result;
+    }
+
+    private static void Rescan(IntPtr ghostPtr, Vector3 at, double radius, double cell, double extensionLength,
+        double heightLimit, float now)
+    {
+        _previousEntries.Clear();
+        _previousEntries.AddRange(_resultEntries);
+        _resultEntries.Clear();
+        _result.Clear();
+        _drapedResult.Clear();
+        if (AcquireSettlements())
+        {
+            _found ??= new Il2CppSystem.Collections.Generic.List<Structure>();
+            for (int si = 0; si < _settlements!.Length; si++)
+            {
+                var settlement = _settlements[si];
+                if (settlement == null) continue;
+                _found.Clear();
+                var center = at;
+                float range = (float)radius;
+                settlement.FindStructuresInRange(ref center, ref range, _found, null);
+                for (int i = 0; i < _found.Count; i++) AddToResult(_found[i], ghostPtr, cell, extensionLength, heightLimit, now);
+            }
+        }
+        // Holders of the old result rebuild only when the entries themselves changed.
+        if (!SameEntries(_resultEntries, _previousEntries)) ResultVersion++;
+    }
+
+    private static void AddToResult(Structure str, IntPtr ghostPtr, double cell, double extensionLength,
+        double heightLimit, float now)
+    {
+        if (str == null) return;
+        var go = str.gameObject;
+        if (go == null || go.Pointer == ghostPtr) return;
+        if (!_cache.TryGetValue(str.Pointer, out var e))
+        {
+            e = new Entry { ReadAt = float.NegativeInfinity };
+            _cache[str.Pointer] = e;
+        }
+        e.SeenAt = now;
+        // A placed structure does not move, so one good read serves until it is removed. A failed
+        // read is retried every RetryReadInterval.
+        if (!e.Valid && now - e.ReadAt >= RetryReadInterval)
+        {
+            e.ReadAt = now;
+            e.Valid = FootprintReader.TryRead(go, out e.Footprint);
+            e.ExtentTested = false;
+            e.Draped = null;
+        }
+        if (!e.Valid) return;
+        if (!e.ExtentTested)
+        {
+            e.ExtentTested = true;
+            e.Excluded = ExclusionReason(str) != null || IsBelowMinExtent(e.Footprint.Footprint, _minHalfExtent);
+        }
+        if (e.Excluded) return;
+        if (e.Draped == null || e.ScanId != _scanId)
+        {
+            e.Draped = Drape(e.Footprint, cell, extensionLength, heightLimit, e.Draped);
+            e.ScanId = _scanId;
+        }
+        _resultEntries.Add(e);
+        _result.Add(e.Footprint);
+        _drapedResult.Add(e.Draped);
+    }
+
     /// <summary>Drops the cached entry of a removed structure and bumps the structure version.</summary>
     internal static void OnStructureRemoved(IntPtr structure)
     {

@@ -55,7 +55,9 @@ public static class RoadSnap
                     var dx = x - p.X;
                     var dy = heightAt(x, z) - p.Y;
                     var dz = z - p.Z;
-                    if (Math.Sqrt(dx * dx + dy * dy + dz * dz) > maxLength)
+                    // Written as a negation so a NaN distance, from a NaN terrain height, is
+                    // rejected.
+                    if (!(Math.Sqrt(dx * dx + dy * dy + dz * dz) <= maxLength))
                     {
                         continue;
                     }
