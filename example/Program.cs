@@ -52,7 +52,7 @@ Console.WriteLine($"  lasers drawn: {StandInWorld.CoreLasers().Length}, green: {
 
 // Fence post snap: a 2-unit fence whose right pole comes within reach of a post.
 world.Builder._EndBuilding();
-world.PlacePost(10.3f, 20.2f);
+world.Place("FencePost", 10.3f, 20.2f, 0f, 0.3f, 0.3f).gameObject.AddComponent<Anchor>();
 world.Hold(world.FenceTool, StandInWorld.FenceGhost(2f), 0f);
 world.FenceTool._OnBuildRayChanged(StandInWorld.RayAt(9.1f, 20.4f));
 var fence = world.FenceTool._pointPlacement;
@@ -60,12 +60,8 @@ Console.WriteLine($"fence snap: post at (10.30, 20.20), cursor (9.10, 20.40) -> 
 
 // Road: from (0.2, -10.3) to a cursor 7.6 away; the segment may be 6 long.
 world.Builder._EndBuilding();
-world.BeginRoad(6f, 2f);
-world.RoadTool._OnBuildRayChanged(StandInWorld.RayAt(0.2f, -10.3f));
-world.PinRoadPoint();
-world.RoadTool._OnBuildRayChanged(StandInWorld.RayAt(7.6f, -10.3f));
+var road = world.LayRoad(0.2f, -10.3f, 7.6f, -10.3f);
 StandInEngine.Step();
-var road = world.RoadTool._placement;
 Console.WriteLine($"road: first point {road.GetPosition(0)}, moved point {road.GetPosition(1)}, valid {road.isValid}, lasers {StandInWorld.CoreLasers().Length}");
 world.RoadTool._currentMode = SplinePlacementTool.Mode.Edit;
 world.RoadTool._OnBuildRayChanged(StandInWorld.RayAt(7.6f, -10.3f));

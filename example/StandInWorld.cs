@@ -72,14 +72,6 @@ public sealed class StandInWorld
         return structure;
     }
 
-    /// <summary>A post with its anchor, as a fence ends on.</summary>
-    public Structure PlacePost(float x, float z)
-    {
-        var post = Place("FencePost", x, z, 0f, 0.3f, 0.3f);
-        post.gameObject.AddComponent<Anchor>();
-        return post;
-    }
-
     /// <summary>Takes up a piece with the anchor-point tool (or the fence tool): its ghost becomes the preview.</summary>
     public GameObject Hold(AnchorPointPlacementTool tool, GameObject ghost, float yaw)
     {
@@ -103,8 +95,11 @@ public sealed class StandInWorld
         return ghost;
     }
 
-    /// <summary>Starts laying a road whose segments may be at most maxSegmentLength long.</summary>
-    public void BeginRoad(float maxSegmentLength, float width)
+    /// <summary>
+    /// Lays a road from the cursor at (fromX, fromZ), pinned there by a click, to the cursor at
+    /// (toX, toZ); its segments may be at most maxSegmentLength long.
+    /// </summary>
+    public PolyLinePlacement LayRoad(float fromX, float fromZ, float toX, float toZ, float maxSegmentLength = 6f, float width = 2f)
     {
         Builder._placementTool = RoadTool;
         var template = new SplineStructureTemplate { maxSegmentLength = maxSegmentLength, width = width };
@@ -113,15 +108,13 @@ public sealed class StandInWorld
             splineLayoutState = new SplineLayoutState { SplineLayout = new SplineLayout { _structureTemplate = template } },
         };
         RoadTool.Begin(Builder.previewData);
-    }
-
-    /// <summary>The click that pins the moving road point and starts the next one.</summary>
-    public void PinRoadPoint()
-    {
+        RoadTool._OnBuildRayChanged(RayAt(fromX, fromZ));
         var placement = RoadTool._placement;
         RoadTool._pinnedPointIndex = RoadTool._movePointIndex;
         placement.points.Add(placement.GetPosition(RoadTool._movePointIndex));
         RoadTool._movePointIndex = placement.points.Count - 1;
+        RoadTool._OnBuildRayChanged(RayAt(toX, toZ));
+        return placement;
     }
 
     /// <summary>The lasers drawn this frame: every enabled line of the overlay's core pool.</summary>

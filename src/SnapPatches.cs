@@ -239,6 +239,7 @@ internal static class SnapPatches
         {
             SessionState.OnBuildModeExited();
             StationaryScan.Reset();
+            NeighbourPosts.Reset();
             AlignmentSnapState.Clear();
             RoadLaserSource.Reset();
             Free.Reset();
