@@ -26,7 +26,7 @@ world.AnchorTool._OnBuildRayChanged(StandInWorld.RayAt(0.4f, 2.7f));
 StandInEngine.Step();
 var placement = world.AnchorTool._pointPlacement;
 Console.WriteLine($"anchor snap: cursor (0.40, 2.70) yaw 37 -> {Pose(placement.position, placement.rotation)}");
-Console.WriteLine($"  lasers drawn: {StandInWorld.CoreLasers().Length}, ghost at {Pose(ghost.transform.position, ghost.transform.rotation)}");
+Console.WriteLine($"  lasers drawn: {StandInWorld.Lasers().Length}, ghost at {Pose(ghost.transform.position, ghost.transform.rotation)}");
 
 // Free move: hold the key, move the cursor 0.3, release.
 StandInEngine.HeldKeys.Add(KeyCode.LeftShift);
@@ -48,7 +48,7 @@ StandInEngine.Step();
 world.AnchorTool._OnBuildRayChanged(StandInWorld.RayAt(-20f, 10f));
 StandInEngine.Step();
 Console.WriteLine($"alignment snap: grid pose (-20, 10) yaw 30 -> {Pose(placement.position, placement.rotation)}");
-Console.WriteLine($"  lasers drawn: {StandInWorld.CoreLasers().Length}, green: {StandInWorld.CoreLasers().Count(l => l.startColor.g > 0.9f && l.startColor.r < 0.5f)}");
+Console.WriteLine($"  lasers drawn: {StandInWorld.Lasers().Length}, green: {StandInWorld.Lasers().Count(l => l.startColor.g > 0.9f && l.startColor.r < 0.5f)}");
 
 // Fence post snap: a 2-unit fence whose right pole comes within reach of a post.
 world.Builder._EndBuilding();
@@ -62,11 +62,11 @@ Console.WriteLine($"fence snap: post at (10.30, 20.20), cursor (9.10, 20.40) -> 
 world.Builder._EndBuilding();
 var road = world.LayRoad(0.2f, -10.3f, 7.6f, -10.3f);
 StandInEngine.Step();
-Console.WriteLine($"road: first point {road.GetPosition(0)}, moved point {road.GetPosition(1)}, valid {road.isValid}, lasers {StandInWorld.CoreLasers().Length}");
+Console.WriteLine($"road: first point {road.GetPosition(0)}, moved point {road.GetPosition(1)}, valid {road.isValid}, lasers {StandInWorld.Lasers().Length}");
 world.RoadTool._currentMode = SplinePlacementTool.Mode.Edit;
 world.RoadTool._OnBuildRayChanged(StandInWorld.RayAt(7.6f, -10.3f));
 StandInEngine.Step();
-Console.WriteLine($"road tool out of its drawing mode: lasers {StandInWorld.CoreLasers().Length}");
+Console.WriteLine($"road tool out of its drawing mode: lasers {StandInWorld.Lasers().Length}");
 
 // Terrain tool: create at (3.3, 5.1) with the angle at 37, then rotate by 1.4 x rotateSpeed.
 world.Builder._EndBuilding();
@@ -86,4 +86,4 @@ Console.WriteLine($"terrain tool rotate +7: start {Pose(start.position, start.ro
 world.Builder._EndBuilding();
 world.Settlement.RemoveStructure(house);
 StandInEngine.Step();
-Console.WriteLine($"build ended: lasers {StandInWorld.CoreLasers().Length}; house removed: {!world.Settlement.structures.Contains(house)}");
+Console.WriteLine($"build ended: lasers {StandInWorld.Lasers().Length}; house removed: {!world.Settlement.structures.Contains(house)}");

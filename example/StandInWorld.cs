@@ -117,7 +117,7 @@ public sealed class StandInWorld
         return placement;
     }
 
-    /// <summary>The lasers drawn this frame: every enabled line of the overlay's core pool.</summary>
-    public static LineRenderer[] CoreLasers() =>
-        Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled && l.transform.parent?.name == "GridLockLaserCore").ToArray();
+    /// <summary>The lines drawn this frame by one of the overlay's pools, its core lines by default.</summary>
+    public static LineRenderer[] Lasers(string pool = "GridLockLaserCore") =>
+        Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled && l.transform.parent?.name == pool).ToArray();
 }

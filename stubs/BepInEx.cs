@@ -96,11 +96,9 @@ namespace BepInEx.Configuration
         public ConfigDescription(string description, object? acceptableValues = null, params object[] tags)
         {
             Description = description;
-            Tags = tags;
         }
 
         public string Description { get; }
-        public object[] Tags { get; }
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -139,8 +137,6 @@ namespace BepInEx.Configuration
             _value = defaultValue;
         }
 
-        public event EventHandler? SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -148,7 +144,6 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }

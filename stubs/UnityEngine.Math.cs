@@ -25,7 +25,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => a * d;
 
     // Unity compares vectors approximately: equal when the difference is below 1e-5.
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
@@ -127,7 +126,6 @@ public static class Mathf
 
     public static float Abs(float f) => MathF.Abs(f);
     public static float Max(float a, float b) => a > b ? a : b;
-    public static float Min(float a, float b) => a < b ? a : b;
     public static float Sin(float f) => MathF.Sin(f);
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 
@@ -147,7 +145,6 @@ public struct Color
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
     public static Color white => new(1f, 1f, 1f, 1f);
-    public override string ToString() => $"RGBA({r:F2}, {g:F2}, {b:F2}, {a:F2})";
 }
 
 public struct Ray

@@ -60,8 +60,6 @@ public sealed class GameObject : Object
         StandInEngine.Objects.Add(this);
     }
 
-    public GameObject() : this("New Game Object") { }
-
     public Transform transform { get; }
     public bool activeSelf { get; private set; } = true;
     public bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
@@ -129,7 +127,6 @@ public class Component : Object
     public override string name { get => gameObject.name; set => gameObject.name = value; }
 
     public T? GetComponent<T>() => gameObject.GetComponent<T>();
-    public T? GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T? GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
@@ -170,11 +167,7 @@ public sealed class Transform : Component
         set => localRotation = parent is null ? value : Quaternion.Inverse(parent.rotation) * value;
     }
 
-    public Vector3 eulerAngles
-    {
-        get => rotation.eulerAngles;
-        set => rotation = Quaternion.Euler(value.x, value.y, value.z);
-    }
+    public Vector3 eulerAngles => rotation.eulerAngles;
 
     public void SetParent(Transform? newParent, bool worldPositionStays = true)
     {

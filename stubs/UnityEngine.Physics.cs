@@ -8,17 +8,13 @@ namespace UnityEngine;
 
 public sealed class TerrainData : Object
 {
-    private float[,] _heights = new float[33, 33];
+    private readonly float[,] _heights = new float[33, 33];
 
     /// <summary>Width, highest height and length of the tile, in world units.</summary>
     public Vector3 size { get; set; } = new(1000f, 600f, 1000f);
 
-    /// <summary>Samples per side; setting it clears the heights.</summary>
-    public int heightmapResolution
-    {
-        get => _heights.GetLength(0);
-        set => _heights = new float[value, value];
-    }
+    /// <summary>Samples per side.</summary>
+    public int heightmapResolution => _heights.GetLength(0);
 
     /// <summary>Heights as fractions of size.y, indexed [z, x], written from (xBase, yBase) on.</summary>
     public void SetHeights(int xBase, int yBase, float[,] heights)
@@ -144,7 +140,6 @@ public struct RaycastHit
 {
     public Collider collider { get; internal set; }
     public Vector3 point { get; internal set; }
-    public float distance { get; internal set; }
 }
 
 public static class Physics
@@ -158,7 +153,7 @@ public static class Physics
         {
             if (!collider.enabled || !collider.WorldBox(out var min, out var max)) continue;
             if (Enter(ray, min, max, out var t) && t <= maxDistance)
-                hits.Add(new RaycastHit { collider = collider, point = ray.GetPoint(t), distance = t });
+                hits.Add(new RaycastHit { collider = collider, point = ray.GetPoint(t) });
         }
         return hits.ToArray();
     }

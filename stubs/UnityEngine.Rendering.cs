@@ -124,7 +124,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; }
 
         public void SetPixel(int x, int y, Color color) => _pixels[x, y] = color;
-        public Color GetPixel(int x, int y) => _pixels[x, y];
         public void Apply() { }
     }
 

@@ -12,9 +12,6 @@ public sealed class LaserTests : PluginTest
 
     private const float Lift = 0.03f;
 
-    private static LineRenderer[] Pool(string name) =>
-        Object.FindObjectsOfType<LineRenderer>().Where(l => l.enabled && l.transform.parent?.name == name).ToArray();
-
     private static bool IsGreen(LineRenderer l) => l.startColor.g > 0.9f && l.startColor.r < 0.5f;
 
     private static MeshRenderer Crosses => Object.FindObjectsOfType<MeshRenderer>().Single(r => r.name == "GridLockSnapCrosses");
@@ -34,11 +31,11 @@ public sealed class LaserTests : PluginTest
     {
         var ghost = GhostBetweenTwoStructures(40f);
 
-        var core = Pool("GridLockLaserCore");
+        var core = StandInWorld.Lasers();
         Assert.Equal(4 + 4 + 4 + 2, core.Length);
         Assert.Equal(2, core.Count(IsGreen));
         Assert.All(core, l => Assert.Equal(0.05f, l.startWidth, 4));
-        var halo = Pool("GridLockLaserHalo");
+        var halo = StandInWorld.Lasers("GridLockLaserHalo");
         Assert.Equal(core.Length, halo.Length);
         Assert.All(halo, l => Assert.Equal(0.2f, l.startWidth, 4));
         Assert.All(halo, l => Assert.Equal(0.375f, l.startColor.a, 4));
@@ -59,6 +56,18 @@ public sealed class LaserTests : PluginTest
     }
 
     [Fact]
+    public void LaserPulse_swings_the_core_lines_brightness_by_8_percent_a_second_but_not_the_halo()
+    {
+        Set("Laser", "LaserPulse", true);
+        World.Hold(World.AnchorTool, StandInWorld.Piece("Ghost", 0f, 0f, 0f, 2f, 2f), 0f);
+        Cursor(World.AnchorTool, 0f, 40f);
+
+        var pulse = 1f + 0.08f * MathF.Sin(2f * MathF.PI * Time.unscaledTime);
+        Assert.All(StandInWorld.Lasers(), l => Assert.Equal(0.85f * pulse, l.startColor.g, 4));
+        Assert.All(StandInWorld.Lasers("GridLockLaserHalo"), l => Assert.Equal(0.85f, l.startColor.g, 4));
+    }
+
+    [Fact]
     public void Nothing_is_drawn_with_either_switch_off_or_without_a_ghost()
     {
         foreach (var (section, off) in new[] { ("Laser", true), ("Grid", true), ("Laser", false) })
@@ -68,8 +77,8 @@ public sealed class LaserTests : PluginTest
             else World.Builder._EndBuilding();
             StandInEngine.Step();
 
-            Assert.Empty(Pool("GridLockLaserCore"));
-            Assert.Empty(Pool("GridLockLaserHalo"));
+            Assert.Empty(StandInWorld.Lasers());
+            Assert.Empty(StandInWorld.Lasers("GridLockLaserHalo"));
             Assert.False(Crosses.enabled);
             Assert.False(AlignmentSnapState.TryGetMovingLocal(out _, out _, out _, out _));
             Dispose();
@@ -85,7 +94,7 @@ public sealed class LaserTests : PluginTest
         World.Hold(World.AnchorTool, StandInWorld.Piece("Ghost", 0f, 0f, 0f, 2f, 2f), 0f);
         Cursor(World.AnchorTool, 0f, 40f);
 
-        Assert.Equal(4, Pool("GridLockLaserCore").Length);
+        Assert.Equal(4, StandInWorld.Lasers().Length);
     }
 
     [Fact]
@@ -95,7 +104,7 @@ public sealed class LaserTests : PluginTest
         ghost.GetComponentInChildren<BoxCollider>()!.center = new Vector3(0f, 20f, 0f);
         Cursor(World.AnchorTool, 0f, 40f);
 
-        foreach (var line in Pool("GridLockLaserCore"))
+        foreach (var line in StandInWorld.Lasers())
             for (var i = 0; i < line.positionCount; i++)
                 Assert.Equal(StandInWorld.GroundAt(line.GetPosition(i).x) + Lift, line.GetPosition(i).y, 3);
     }
@@ -106,7 +115,7 @@ public sealed class LaserTests : PluginTest
         World.LayRoad(0f, 60f, 4f, 60f);
         StandInEngine.Step();
 
-        var lasers = Pool("GridLockLaserCore");
+        var lasers = StandInWorld.Lasers();
         Assert.Equal(2, lasers.Length);
         var sides = lasers.Select(l => l.GetPosition(0).z).OrderBy(z => z).ToArray();
         Assert.Equal(59f, sides[0], 3);
@@ -121,7 +130,7 @@ public sealed class LaserTests : PluginTest
         World.RoadTool._currentMode = SplinePlacementTool.Mode.Edit;
         World.RoadTool._OnBuildRayChanged(StandInWorld.RayAt(4f, 60f));
         StandInEngine.Step();
-        Assert.Empty(Pool("GridLockLaserCore"));
+        Assert.Empty(StandInWorld.Lasers());
     }
 
     [Fact]
@@ -130,11 +139,11 @@ public sealed class LaserTests : PluginTest
         var hut = Place("Hut", 6f, 80f, 0f, 2f, 2f);
         World.Hold(World.AnchorTool, StandInWorld.Piece("Ghost", 0f, 0f, 0f, 2f, 2f), 0f);
         Cursor(World.AnchorTool, 0f, 80f);
-        Assert.Equal(4 + 4 + 2, Pool("GridLockLaserCore").Length);
+        Assert.Equal(4 + 4 + 2, StandInWorld.Lasers().Length);
 
         World.Settlement.RemoveStructure(hut);
         StandInEngine.Step();
-        Assert.Equal(4, Pool("GridLockLaserCore").Length);
+        Assert.Equal(4, StandInWorld.Lasers().Length);
 
         StandInEngine.HeldKeys.Add(KeyCode.LeftShift);
         StandInEngine.Step();
