@@ -176,8 +176,6 @@ internal static class StationaryScan
         {
             e.ReadAt = now;
             e.Valid = FootprintReader.TryRead(go, out e.Footprint);
-            e.ExtentTested = false;
-            e.Draped = null;
         }
         if (!e.Valid) return;
         if (!e.ExtentTested)
