@@ -71,12 +71,13 @@ internal static class SnapPatches
             var grid = GridLockConfig.Grid;
             var ghostPos = placement.position;
             // The ghost still sits where we last wrote it (x and z within 0.001), so the game has
-            // not moved it. Keep the old raw position; reading our snapped value back as raw would
-            // lose the unsnapped input.
+            // not moved it across. Keep the old raw x and z; reading our snapped values back as raw
+            // would lose the unsnapped input. The height is never ours, so it is always the game's.
             bool continuous = _haveWrite
                 && Mathf.Abs(ghostPos.x - _lastPos.x) < PosEps
                 && Mathf.Abs(ghostPos.z - _lastPos.z) < PosEps;
             if (!continuous) _rawPos = ghostPos;
+            else _rawPos.y = ghostPos.y;
             var ghostRot = placement.rotation;
             // Quaternion.Angle is in degrees. A change of 0.05 or more from our last written
             // rotation counts as new player input; anything smaller is our own write coming back.

@@ -33,6 +33,11 @@ public sealed class SnapTests : PluginTest
         Assert.Equal(10f, euler.x, 2);
         Assert.Equal(5f, euler.z, 2);
         Assert.Equal(Placed.position, ghost.transform.position);
+
+        // The cursor right over the snapped point: x and z stay, the game's new height is kept.
+        Cursor(World.AnchorTool, 4f, -80f);
+        AssertAt(4f, -80f, Placed.position);
+        Assert.Equal(StandInWorld.GroundAt(4f), Placed.position.y, 3);
     }
 
     [Fact]
