@@ -43,7 +43,7 @@ internal static class GridLockConfig
     /// <summary>The effective, clamped grid parameters, for runtime consumers.</summary>
     internal static GridConfig Grid { get; private set; }
 
-    // ── Laser overlay (BelviRel/GridLock-v1.3 Step 5) ──
+    // ── Laser overlay ──
     private static ConfigEntry<bool>? _laserEnabled;
     private static ConfigEntry<double>? _laserExtensionLength;
     private static ConfigEntry<double>? _alignmentDetectionDistance;
@@ -114,7 +114,7 @@ internal static class GridLockConfig
             "Snap the points of paths, roads, ramparts, and moats to the grid. Set false to lay"
             + " them the vanilla way.");
 
-        // ── Laser overlay (BelviRel/GridLock-v1.3 Step 5) ──
+        // ── Laser overlay ──
         _laserEnabled = config.Bind("Laser", "Enabled", true,
             "Draw the alignment laser overlay while a build ghost is live."
             + " The [Grid] Enabled master switch gates it as well.");

@@ -5,7 +5,7 @@ namespace AskaGridLock.Core.Laser;
 
 /// <summary>
 /// Nudges a moving laser set so its lasers lie exactly on a target edge's
-/// laser corridor (alignment-snap-drag, Section 7.6). Nearest-edge support:
+/// laser corridor. Nearest-edge support:
 /// returns false when no target edge carries a parallel laser overlapping the
 /// moving set, leaving the translation untouched.
 ///

@@ -5,8 +5,8 @@ namespace AskaGridLock.Core.Laser;
 /// <summary>
 /// Plan-view footprint: world XZ center, a horizontal yaw in degrees, and
 /// local half-extents (half-width across local X, half-extent along local Z).
-/// Pure, with no engine references (AGL-CORE-002).
-/// Yaw/2D conventions (MINIMAL): X is the right axis, Z the forward axis,
+/// Pure, with no engine references.
+/// Yaw/2D conventions: X is the right axis, Z the forward axis,
 /// yaw 0 faces +Z and increases toward +X (clockwise viewed from +Y).
 /// </summary>
 public readonly struct Footprint2D

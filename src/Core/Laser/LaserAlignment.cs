@@ -4,8 +4,8 @@ namespace AskaGridLock.Core.Laser;
 
 /// <summary>
 /// Parallel-and-overlap detection between a moving object's laser lines and
-/// stationary lasers (Section 7.4). Pure, no engine references
-/// (AGL-CORE-002). Used both for preview filtering and the alignment snap.
+/// stationary lasers. Pure, no engine references.
+/// Used both for preview filtering and the alignment snap.
 /// </summary>
 public static class LaserAlignment
 {
@@ -14,8 +14,7 @@ public static class LaserAlignment
 
     /// <summary>
     /// True when the two directions are within <see cref="ParallelToleranceDegrees"/>
-    /// of collinear: same direction (0 deg) or exactly opposite (180 deg),
-    /// matching the card rule "parallel or anti-parallel".
+    /// of collinear: same direction (0 deg) or exactly opposite (180 deg).
     /// </summary>
     public static bool AreParallel(in LaserLine a, in LaserLine b)
     {

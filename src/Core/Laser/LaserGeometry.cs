@@ -50,7 +50,7 @@ public readonly struct LaserLine
 /// Each line pairs the footprint edge (body, alignment extent authored with
 /// the extension baked in) with its laser card (drawn longer). Roads use the
 /// hull corridor (<see cref="RoadLasers"/>), not these rectangle lines.
-/// Pure, with no engine references (AGL-CORE-002).
+/// Pure, with no engine references.
 /// </summary>
 public static class LaserGeometry
 {

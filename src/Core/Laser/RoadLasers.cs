@@ -7,8 +7,7 @@ namespace AskaGridLock.Core.Laser;
 /// Local 2D laser lines for a flat road: each centerline polyline segment is
 /// offset left and right along its normal by the half width. Successive
 /// segments start where the previous one ended, keeping the lines connected
-/// along a curving road (Section 7.1). Pure, no engine references
-/// (AGL-CORE-002).
+/// along a curving road. Pure, no engine references.
 /// </summary>
 public static class RoadLasers
 {

@@ -4,8 +4,8 @@ namespace AskaGridLock.Core.Laser;
 
 /// <summary>
 /// A directed 2D line segment with its derived length.
-/// Pure, with no engine references (AGL-CORE-002).
-/// Conventions match <see cref="Footprint2D"/> (MINIMAL): X right, Z forward,
+/// Pure, with no engine references.
+/// Conventions match <see cref="Footprint2D"/>: X right, Z forward,
 /// yaw 0 faces +Z and increases toward +X (clockwise viewed from +Y).
 /// </summary>
 public readonly struct Segment2D

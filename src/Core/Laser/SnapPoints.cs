@@ -5,8 +5,8 @@ namespace AskaGridLock.Core.Laser;
 
 /// <summary>
 /// Generates candidate snap points on the build grid around a position,
-/// only those within the snap capture radius (query Section 7.3).
-/// Pure, no engine references (AGL-CORE-002).
+/// only those within the snap capture radius.
+/// Pure, no engine references.
 /// </summary>
 public static class SnapPoints
 {

@@ -2,7 +2,7 @@ namespace AskaGridLock.Core.Laser;
 
 /// <summary>
 /// Pure trigger rule for refreshing the manipulation session's stationary
-/// snapshot (AGL-UX-049).
+/// snapshot.
 /// </summary>
 public static class StationaryRescan
 {
