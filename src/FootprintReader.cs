@@ -56,7 +56,7 @@ internal static class FootprintReader
             Vector3 origin = root.transform.position;
             double yawDegrees = root.transform.eulerAngles.y;
             // Rotating by -yaw projects world offsets onto the root's own axes. Example: at yaw 90
-            // a corner 1 m along world -Z from the origin lands at axisA = 1, axisHalf = 0.
+            // a corner 1 m along world -Z from the origin lands at localX = 1, localZ = 0.
             double cos = Math.Cos(-yawDegrees * Math.PI / 180.0);
             double sin = Math.Sin(-yawDegrees * Math.PI / 180.0);
 
@@ -112,12 +112,12 @@ internal static class FootprintReader
 
                     // Collider types other than box, mesh, sphere and capsule yield no box and are
                     // skipped.
-                    if (!TryLocalBox(collider, out Vector3 local0, out Vector3 min))
+                    if (!TryLocalBox(collider, out Vector3 local0, out Vector3 local1))
                     {
                         continue;
                     }
 
-                    Accumulate(local0, min, collider.transform, origin, cos, sin,
+                    Accumulate(local0, local1, collider.transform, origin, cos, sin,
                         ref minX, ref maxX, ref minZ, ref maxZ, ref minY, ref maxY);
                     found = true;
                 }
@@ -132,12 +132,12 @@ internal static class FootprintReader
                 {
                     Renderer renderer = renderers[i];
                     if (renderer == null
-                        || !TryRendererLocalBox(renderer, out Vector3 local0, out Vector3 min, out string skipReason))
+                        || !TryRendererLocalBox(renderer, out Vector3 local0, out Vector3 local1, out string skipReason))
                     {
                         continue;
                     }
 
-                    Accumulate(local0, min, renderer.transform, origin, cos, sin,
+                    Accumulate(local0, local1, renderer.transform, origin, cos, sin,
                         ref minX, ref maxX, ref minZ, ref maxZ, ref minY, ref maxY);
                     found = true;
                 }
@@ -201,20 +201,20 @@ internal static class FootprintReader
         {
             // Includes the root itself and inactive children; only the first StructureFootprint
             // found is used.
-            var ancestor = root.GetComponentInChildren<SSSGame.StructureFootprint>(true);
-            if (ancestor == null)
+            var structureFootprint = root.GetComponentInChildren<SSSGame.StructureFootprint>(true);
+            if (structureFootprint == null)
             {
                 return null;
             }
 
-            BoxCollider collider = ancestor.FootprintCollider;
+            BoxCollider collider = structureFootprint.FootprintCollider;
             if (collider != null)
             {
                 return collider;
             }
 
             // .footprint is a GameObject that holds the BoxCollider.
-            var footprint = ancestor.footprint;
+            var footprint = structureFootprint.footprint;
             return footprint != null ? footprint.GetComponent<BoxCollider>() : null;
         }
         catch (Exception ex)
@@ -424,15 +424,14 @@ internal static class FootprintReader
 
             double dx = world.x - origin.x;
             double dz = world.z - origin.z;
-            // The same rotation as the root projection: axisA is the root's local X, axisHalf its
-            // local Z.
-            double axisA = dx * cos + dz * sin;
-            double axisHalf = -dx * sin + dz * cos;
+            // The same rotation as the root projection, into the root's local X and Z.
+            double localX = dx * cos + dz * sin;
+            double localZ = -dx * sin + dz * cos;
 
-            if (axisA < minX) minX = axisA;
-            if (axisA > maxX) maxX = axisA;
-            if (axisHalf < minZ) minZ = axisHalf;
-            if (axisHalf > maxZ) maxZ = axisHalf;
+            if (localX < minX) minX = localX;
+            if (localX > maxX) maxX = localX;
+            if (localZ < minZ) minZ = localZ;
+            if (localZ > maxZ) maxZ = localZ;
             // Height stays in world Y, since yaw only spins about Y.
             if (world.y < minY) minY = world.y;
             if (world.y > maxY) maxY = world.y;

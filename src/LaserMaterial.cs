@@ -169,11 +169,11 @@ internal static class LaserMaterial
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear,
         };
-        for (int level = 0; level < HaloTextureHeight; level++)
+        for (int row = 0; row < HaloTextureHeight; row++)
         {
             // Distance of the texel centre from the strip's centre line, 0 at the centre, 1 at an edge.
-            float distance = Mathf.Abs(((level + 0.5f) / HaloTextureHeight - 0.5f) * 2f);
-            tex.SetPixel(0, level, new Color(1f, 1f, 1f, HaloCentreAlpha * (1f - Smoothstep(distance))));
+            float distance = Mathf.Abs(((row + 0.5f) / HaloTextureHeight - 0.5f) * 2f);
+            tex.SetPixel(0, row, new Color(1f, 1f, 1f, HaloCentreAlpha * (1f - Smoothstep(distance))));
         }
 
         // SetPixel only writes the CPU copy; Apply uploads it so the shader sees the strip.

@@ -26,20 +26,20 @@ internal static class SnapPatches
     internal static bool IsFreeMove => Free.IsFree;
     internal static void Arm(Harmony harmony)
     {
-        var validateIn = new HarmonyMethod(typeof(SnapPatches), nameof(SnapPostfix));
+        var snapPostfix = new HarmonyMethod(typeof(SnapPatches), nameof(SnapPostfix));
         var rayParam = new[] { typeof(Ray) };
         // The ray and validation hooks share one postfix, so the pose is re-snapped after each
         // point where the game rewrites it. The skewed overrides are optional.
-        ArmDeclared(harmony, typeof(AnchorPointPlacementTool), "_OnBuildRayChanged", rayParam, required: true, postfix: validateIn);
-        ArmDeclared(harmony, typeof(SkewedAnchorPointPlacementTool), "_OnBuildRayChanged", rayParam, required: false, postfix: validateIn);
+        ArmDeclared(harmony, typeof(AnchorPointPlacementTool), "_OnBuildRayChanged", rayParam, required: true, postfix: snapPostfix);
+        ArmDeclared(harmony, typeof(SkewedAnchorPointPlacementTool), "_OnBuildRayChanged", rayParam, required: false, postfix: snapPostfix);
         var validateSig = new[] { typeof(NodeStructurePreviewData), typeof(AnchorPointPlacement) };
-        ArmDeclared(harmony, typeof(AnchorPointPlacementTool), "_ValidatePlacement", validateSig, required: true, postfix: validateIn);
-        ArmDeclared(harmony, typeof(SkewedAnchorPointPlacementTool), "_ValidatePlacement", validateSig, required: false, postfix: validateIn);
-        var exitMode = new HarmonyMethod(typeof(SnapPatches), nameof(EndBuildingPostfix));
-        ArmDeclared(harmony, typeof(PlayerBuilder), "_EndBuilding", Type.EmptyTypes, required: true, postfix: exitMode);
-        ArmDeclared(harmony, typeof(PlayerBuilder_NewController), "_EndBuilding", Type.EmptyTypes, required: false, postfix: exitMode);
-        ArmDeclared(harmony, typeof(PlayerBuilder_Invector), "_EndBuilding", Type.EmptyTypes, required: false, postfix: exitMode);
-        ArmDeclared(harmony, typeof(PlayerBuilder_Naughty), "_EndBuilding", Type.EmptyTypes, required: false, postfix: exitMode);
+        ArmDeclared(harmony, typeof(AnchorPointPlacementTool), "_ValidatePlacement", validateSig, required: true, postfix: snapPostfix);
+        ArmDeclared(harmony, typeof(SkewedAnchorPointPlacementTool), "_ValidatePlacement", validateSig, required: false, postfix: snapPostfix);
+        var endBuildingPostfix = new HarmonyMethod(typeof(SnapPatches), nameof(EndBuildingPostfix));
+        ArmDeclared(harmony, typeof(PlayerBuilder), "_EndBuilding", Type.EmptyTypes, required: true, postfix: endBuildingPostfix);
+        ArmDeclared(harmony, typeof(PlayerBuilder_NewController), "_EndBuilding", Type.EmptyTypes, required: false, postfix: endBuildingPostfix);
+        ArmDeclared(harmony, typeof(PlayerBuilder_Invector), "_EndBuilding", Type.EmptyTypes, required: false, postfix: endBuildingPostfix);
+        ArmDeclared(harmony, typeof(PlayerBuilder_Naughty), "_EndBuilding", Type.EmptyTypes, required: false, postfix: endBuildingPostfix);
         ArmDeclared(harmony, typeof(Settlement), "RemoveStructure", new[] { typeof(Structure) }, required: true,
             postfix: new HarmonyMethod(typeof(SnapPatches), nameof(StructureRemovedPostfix)));
     }
@@ -123,9 +123,9 @@ internal static class SnapPatches
                         // Turns the anchor-to-pole offset from the current yaw to the snapped yaw,
                         // then places the anchor so that pole lands on the post. Example: a pole 2
                         // m along +x, with no yaw change, gives x = post.x - 2.
-                        var run = Quaternion.Euler(0f, (float)yaw - cur, 0f) * (bestPole - ghostPos);
-                        x = bestPx - run.x;
-                        z = bestPz - run.z;
+                        var poleOffset = Quaternion.Euler(0f, (float)yaw - cur, 0f) * (bestPole - ghostPos);
+                        x = bestPx - poleOffset.x;
+                        z = bestPz - poleOffset.z;
                     }
                 }
             }

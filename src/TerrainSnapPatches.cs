@@ -21,14 +21,14 @@ internal static class TerrainSnapPatches
     /// </summary>
     internal static void Arm(HarmonyLib.Harmony harmony)
     {
-        var editorPostfix = new HarmonyLib.HarmonyMethod(
+        var rayPostfix = new HarmonyLib.HarmonyMethod(
             typeof(TerrainSnapPatches), nameof(RayPostfix));
         var type = typeof(DynamicDimensionsPlacementTool);
 
         ArmDeclared(harmony, type, "_OnBuildRayChanged",
-            new[] { typeof(Ray) }, required: true, postfix: editorPostfix);
+            new[] { typeof(Ray) }, required: true, postfix: rayPostfix);
         ArmDeclared(harmony, type, "_ValidatePlacement",
-            new[] { typeof(bool) }, required: false, postfix: editorPostfix);
+            new[] { typeof(bool) }, required: false, postfix: rayPostfix);
         // `_OnRotate` turns the placement about its start point; the postfix pins the snapped
         // yaw and swings the far point onto the matching position on the terrain.
         ArmDeclared(harmony, type, "_OnRotate", new[] { typeof(float) }, required: true,
@@ -218,7 +218,7 @@ internal static class TerrainSnapPatches
     }
 
     /// <summary>
-    /// Every gate must hold: the mod is enabled, terrain snap is on, FreeModeHeld is false and
+    /// Every gate must hold: the mod is enabled, terrain snap is on, FreeMoveHeld is false and
     /// IsLocalPlacementTool accepts the tool. A null tool fails first.
     /// </summary>
     private static bool SnapsTool(DynamicDimensionsPlacementTool inst)

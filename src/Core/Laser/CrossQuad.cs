@@ -59,19 +59,18 @@ public static class CrossQuad
         normalX *= scale;
         normalY *= scale;
         normalZ *= scale;
-        // Each end reaches half the width beyond halfLength. centerX and centerZ hold the start
-        // end, not the middle.
+        // Each end reaches half the width beyond halfLength.
         var extent = halfLength + width * 0.5;
-        var centerX = center.X - lengthX * extent;
-        var centerZ = center.Z - lengthZ * extent;
+        var startX = center.X - lengthX * extent;
+        var startZ = center.Z - lengthZ * extent;
         var endX = center.X + lengthX * extent;
         var endZ = center.Z + lengthZ * extent;
         var y = center.Y;
 
         // The corners run start-minus, start-plus, end-plus, end-minus, a loop around the quad;
         // into must hold at least four points.
-        into[0] = new Point3(centerX - normalX, y - normalY, centerZ - normalZ);
-        into[1] = new Point3(centerX + normalX, y + normalY, centerZ + normalZ);
+        into[0] = new Point3(startX - normalX, y - normalY, startZ - normalZ);
+        into[1] = new Point3(startX + normalX, y + normalY, startZ + normalZ);
         into[2] = new Point3(endX + normalX, y + normalY, endZ + normalZ);
         into[3] = new Point3(endX - normalX, y - normalY, endZ - normalZ);
     }
